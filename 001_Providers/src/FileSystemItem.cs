@@ -936,7 +936,7 @@ namespace Providers
         {
             // A bare \\server path gets the icon for the computer's drives folder instead of its
             // own.
-            int nIconIndex = ShellUtils.GetFolderIconIndex(NativeTypes.CSIDL.CSIDL_DRIVES);
+            int nIconIndex = ShellUtils.GetFolderIconIndex(NativeTypes.CSIDL.DRIVES);
             return ShellUtils.GetFolderIcon(nIconIndex, (Environment.OSVersion.Version.Major >= 6) ? NativeTypes.SHIL.SHIL_JUMBO : NativeTypes.SHIL.SHIL_EXTRALARGE);
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using Cyrofen.Utilities;
-using CrlInterop;
+using PeldavelInterop;
 
 namespace Providers
 {

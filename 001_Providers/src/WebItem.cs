@@ -6,7 +6,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Security.Cryptography;
-using CrlInterop;
+using PeldavelInterop;
 
 namespace Providers
 {

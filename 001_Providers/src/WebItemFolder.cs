@@ -3,7 +3,7 @@ using System.Linq;
 using Cyrofen.Utilities;
 using System.IO;
 using System.Windows;
-using CrlInterop;
+using PeldavelInterop;
 using System.Security.Cryptography;
 
 namespace Providers
