@@ -6,9 +6,7 @@ using System.Threading;
 namespace Cyrofen.Utilities
 {
     // Base class of providers, items, view models and searches: change notification plus a
-    // Dispose that runs OnDispose exactly once. Finalizers of derived classes must not call
-    // OnDispose: it releases managed objects (event handlers, other notifiers) that may already
-    // be finalized by then.
+    // Dispose that runs OnDispose exactly once.
     public abstract class PropertyChangeNotifier : INotifyPropertyChanged, IDisposable
     {
         private int m_Disposed;
