@@ -143,6 +143,26 @@ namespace Tests
     }
 
     [Fact]
+    public void RestartingAtOnceLeavesTheStoppedRunCancelled()
+    {
+      var search = new WaitingSearch();
+      search.StartSearch(true);
+      Assert.True(search.Started.Wait(5000));
+      search.Started.Reset();
+
+      Assert.True(search.StopSearch());
+      search.StartSearch(true);
+
+      Assert.True(search.Ended.Wait(5000));
+      search.Ended.Reset();
+      Assert.True(search.Started.Wait(5000));
+      Assert.False(search.Ended.Wait(100));
+      Assert.False(search.CancellationPending);
+      search.StopSearch();
+      Assert.True(search.Ended.Wait(5000));
+    }
+
+    [Fact]
     public void KeywordsSplitIntoTokensAndFiltersAreNeverNull()
     {
       var search = new WaitingSearch();

@@ -25,17 +25,9 @@ namespace Providers
 
     public virtual bool IsReadOnly
     {
-      get
-      {
-        try
-        {
-          return (new DirectoryInfo(Path).Attributes & FileAttributes.ReadOnly) != 0;
-        }
-        catch (Exception)
-        {
-          return true;
-        }
-      }
+      // The ReadOnly attribute marks customised folders, not write-protected ones:
+      // a folder is read-only when it can't be reached.
+      get { return !Directory.Exists(Path); }
     }
 
     public virtual bool CanAcceptFileDrops

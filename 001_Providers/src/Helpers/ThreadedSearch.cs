@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Threading;
 using System.Windows.Threading;
 using Cyrofen.Utilities;
 
@@ -17,7 +18,8 @@ namespace Providers.Helpers
   public abstract class ThreadedSearch : PropertyChangeNotifier, ISearch
   {
     private BackgroundWorker m_Worker = null;
-    private bool m_bCancellationPending = false;
+    private CancellationTokenSource m_Run = new CancellationTokenSource();
+    private ThreadLocal<CancellationTokenSource> m_ThreadRun = new ThreadLocal<CancellationTokenSource>();
     private double m_Progress = 0;
     private List<AssetType> m_AssetFilterList = new List<AssetType>();
 
@@ -117,9 +119,13 @@ namespace Providers.Helpers
     }
 
     //
-    //  True once StopSearch has been called, until the next search starts
+    //  True once StopSearch has been called on the run: read by a run's own work it
+    //  reports that run, read anywhere else it reports the latest run
     //
-    public bool CancellationPending { get { return m_bCancellationPending; } }
+    public bool CancellationPending
+    {
+      get { return (m_ThreadRun.Value ?? m_Run).IsCancellationRequested; }
+    }
 
     //
     //  Start the search on a background worker, or on the caller's thread
@@ -139,18 +145,36 @@ namespace Providers.Helpers
 
     private void Run(DoWorkEventHandler work, bool bBackground)
     {
-      m_bCancellationPending = false;
+      CancellationTokenSource run = new CancellationTokenSource();
+      m_Run = run;
       if (!bBackground)
       {
-        work(this, new DoWorkEventArgs(null));
+        Execute(work, run, this, new DoWorkEventArgs(null));
         return;
       }
 
       BackgroundWorker worker = new BackgroundWorker();
       worker.WorkerSupportsCancellation = true;
-      worker.DoWork += work;
+      worker.DoWork += (sender, e) => Execute(work, run, sender, e);
       m_Worker = worker;
       worker.RunWorkerAsync();
+    }
+
+    //
+    //  Do the work with its run remembered on the executing thread
+    //
+    private void Execute(DoWorkEventHandler work, CancellationTokenSource run, object sender, DoWorkEventArgs e)
+    {
+      CancellationTokenSource previous = m_ThreadRun.Value;
+      m_ThreadRun.Value = run;
+      try
+      {
+        work(sender, e);
+      }
+      finally
+      {
+        m_ThreadRun.Value = previous;
+      }
     }
 
     //
@@ -158,7 +182,7 @@ namespace Providers.Helpers
     //
     public virtual bool StopSearch()
     {
-      m_bCancellationPending = true;
+      m_Run.Cancel();
       BackgroundWorker worker = m_Worker;
       if (worker == null || !worker.IsBusy) return false;
       worker.CancelAsync();
