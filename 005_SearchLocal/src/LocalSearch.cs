@@ -96,8 +96,8 @@ namespace SearchLocal
 
       FileSystemItem item = bIsFolder ? new FileSystemFolder(path) : new FileSystemItem(path);
       if (!bIsFolder && AssetFilterList.Count > 0 && !AssetFilterList.Contains(item.AssetType)) return;
-      if (!bIsFolder && item.AssetType == AssetType.Fill && SubTypeFilterList != null && SubTypeFilterList.Count > 0
-          && !SubTypeFilterList.Contains(item.AssetSubType)) return;
+      if (!bIsFolder && SubTypeFilterList != null && SubTypeFilterList.Count > 0
+          && item.AssetType == AssetType.Fill && !SubTypeFilterList.Contains(item.AssetSubType)) return;
 
       Results.Add(new FileSystemItemViewModel(item));
     }
