@@ -529,11 +529,14 @@ namespace Providers
                     if (AssetType == AssetType.Fill)
                     {
                         // A renamed fill also gets the new base name as its title in the app
-                        // language. Titles is null when the container cannot be read, and
-                        // SetLangString would then throw.
+                        // language. Titles is null when the container cannot be read, and the
+                        // titles are then left alone.
                         MultiLanguageString title = Titles;
-                        title.SetLangString(Cyrofen.Utilities.AppBoxInfo.GetInstance().AppLangDir, System.IO.Path.GetFileNameWithoutExtension(value));
-                        Titles = title;
+                        if (title != null)
+                        {
+                            title.SetLangString(Cyrofen.Utilities.AppBoxInfo.GetInstance().AppLangDir, System.IO.Path.GetFileNameWithoutExtension(value));
+                            Titles = title;
+                        }
                     }
                 }
 
@@ -819,11 +822,17 @@ namespace Providers
                     // and then delete the copied font
                     string copiedFontPathToGetThumb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(targetPath));
                     // File.Copy throws if a file with the same name is already in the temp folder.
-                    // The exception ends the whole MTA load through its catch, and the temp copy
-                    // is not deleted if the shell call throws.
+                    // The exception ends the whole MTA load through its catch; the temp copy is
+                    // deleted even if the shell call throws.
                     System.IO.File.Copy(targetPath, copiedFontPathToGetThumb);
-                    img = ShellInterop.Shell.GetThumbnailFromIShellItemImageFactory(copiedFontPathToGetThumb, (int)inFlags);
-                    System.IO.File.Delete(copiedFontPathToGetThumb);
+                    try
+                    {
+                        img = ShellInterop.Shell.GetThumbnailFromIShellItemImageFactory(copiedFontPathToGetThumb, (int)inFlags);
+                    }
+                    finally
+                    {
+                        System.IO.File.Delete(copiedFontPathToGetThumb);
+                    }
                 }
 
                 if (CancelLoadBitmap)

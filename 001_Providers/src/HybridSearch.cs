@@ -108,9 +108,10 @@ namespace Providers
         LocalSearch.ListenForChanges(false);
         LocalSearch.ProgressChanged -= OnProgressChanged;
         LocalSearch.Results.CollectionChanged -= OnSearchWorkerCollectionChanged;
-        // Only reached when LocalSearch exists, so an online-only search is not reset here.
-        ResetSearchWorkers();
       }
+
+      // Both workers are reset, an online-only search included.
+      ResetSearchWorkers();
     }
 
     /// <summary>
@@ -227,6 +228,9 @@ namespace Providers
 
       catch (Exception)
       {
+        // A failure still resets the workers of a cancelled search, then reaches the caller.
+        if (CancellationPending) ResetSearchWorkers();
+        throw;
       }
 
       //
@@ -234,7 +238,7 @@ namespace Providers
       //
       if (CancellationPending)
       {
-        // Workers are reset after a cancellation even when an exception was swallowed above.
+        // Workers are reset after a cancellation.
         ResetSearchWorkers();
       }
     }

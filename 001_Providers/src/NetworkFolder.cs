@@ -103,7 +103,7 @@ namespace Providers
 		{
 			get
 			{
-				return !IsRootNetworkFolder && !IsRootUNCPath;
+				return IsRootNetworkFolder || IsRootUNCPath;
 			} // IsReadOnly
 		} // IsReadOnly
 
@@ -176,8 +176,7 @@ namespace Providers
 								NativeTypes.SHGDN.FORPARSING);
 
 							// Entries whose parsing path contains this class identifier are
-							// skipped; such pidls are not freed inside the loop, and only the last
-							// one is freed by the finally block.
+							// skipped; their pidls are freed after the check like every other.
 							if (!path.Contains("{2227A280-3AEA-1069-A2DE-08002B30309D}"))
 							{
 								// skip printers
@@ -213,16 +212,21 @@ namespace Providers
 
 									m_subFolders.Add(folder);
 								}
-
-								// After each item the pidl is freed and the loop goes on to the
-								// next; the finally block frees whatever pidl is still
-								// outstanding.
-								Marshal.FreeCoTaskMem(pidl);
 							}
+
+							// After each item the pidl is freed and the loop goes on to the
+							// next; the finally block frees whatever pidl is still
+							// outstanding.
+							Marshal.FreeCoTaskMem(pidl);
 						}
 					}
-					catch (Exception)
-					{ }
+					catch (Exception e)
+					{
+						// A failed enumeration is not marked loaded, so the next access tries
+						// again; the children found so far stay and are not added twice.
+						Logger.Log("NetworkFolder - Subfolders - " + e.Message);
+						return m_subFolders;
+					}
 					finally
 					{
 						if (pidl != IntPtr.Zero)

@@ -193,9 +193,10 @@ namespace Providers
 					string[] subKeyNames = registryKey.GetSubKeyNames();
 					foreach (string name2 in subKeyNames)
 					{
+						RegistryKey registryKey2 = null;
 						try
 						{
-							RegistryKey registryKey2 = registryKey.OpenSubKey(name2);
+							registryKey2 = registryKey.OpenSubKey(name2);
 							bool flag2 = registryKey2 != null;
 							if (flag2)
 							{
@@ -224,11 +225,16 @@ namespace Providers
 										MediaKeys.KeyMap.Add(text, text3);
 									}
 								}
-								registryKey2.Close();
 							}
 						}
 						catch
 						{
+						}
+						finally
+						{
+							// The subkey is closed whether or not its values could be read.
+							if (registryKey2 != null)
+								registryKey2.Close();
 						}
 					}
 					registryKey.Close();

@@ -392,8 +392,8 @@ namespace Providers
 
                 if (stream == null && !string.IsNullOrEmpty(SmallImageUrl) && !SmallImageUrl.StartsWith("pack://") && InternetMonitor.GetInstance().IsInternetConnected)
                 {
-                    WebClient client = new WebClient();
-                    stream = client.OpenRead(SmallImageUrl);
+                    using (WebClient client = new WebClient())
+                        stream = client.OpenRead(SmallImageUrl);
                 }
 
                 if (stream != null)
@@ -401,8 +401,14 @@ namespace Providers
                     // The source is copied into memory and closed, so the network or file handle
                     // is not held for the lifetime of the bitmap.
                     var m = new MemoryStream();
-                    stream.CopyTo(m);
-                    stream.Close();
+                    try
+                    {
+                        stream.CopyTo(m);
+                    }
+                    finally
+                    {
+                        stream.Close();
+                    }
 
                     m.Position = 0;
                     // A thumbnail that did not come from the tray is kept so it can be written

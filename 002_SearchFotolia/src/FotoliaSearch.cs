@@ -177,8 +177,8 @@ namespace SearchFotolia
                 // Total results
                 TotalNumberResultsAvail = nb_results;
 
-                // Get number of results
-                nFotoToGet = Math.Min(TotalNumberResultsAvail - Results.Count, MaxNumResultsToGet);
+                // Get number of results: those not yet held when this search started
+                nFotoToGet = Math.Min(TotalNumberResultsAvail - Results.Count + nFotoFound, MaxNumResultsToGet);
 
                 // Parse results
                 foreach (var kv in deserializedObject)
@@ -215,8 +215,8 @@ namespace SearchFotolia
                     nFotoFound++;
                 }
 
-                // update UI
-                Progress += ((double)20 / (double)nFotoToGet) * 100;
+                // update UI: from 20 to 100 as the results arrive
+                Progress = 20 + 80d * Math.Min(nFotoFound, nFotoToGet) / Math.Max(nFotoToGet, 1);
                 if (CancellationPending)
                     break;
 

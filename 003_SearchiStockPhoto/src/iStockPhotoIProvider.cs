@@ -308,9 +308,9 @@ namespace SearchiStockPhoto
 
           // Return the item of results
           TotalNumberResultsAvail = nTotalItemsAvail;
-          // Caps this pass at whichever is smaller, the results not yet collected or
-          // MaxNumResultsToGet; e.g. 60 available, 25 already held and a cap of 100 gives 35.
-          nItemsToRetrieve = Math.Min((TotalNumberResultsAvail - Results.Count), (int)MaxNumResultsToGet);
+          // Caps this search at whichever is smaller, the results not yet held when it started or
+          // MaxNumResultsToGet; e.g. 60 available, 25 held before it and a cap of 100 gives 35.
+          nItemsToRetrieve = Math.Min((TotalNumberResultsAvail - Results.Count + nItemsRetrieved), (int)MaxNumResultsToGet);
 
           // Else, we have an item, or the page worth's thereof... iterate through the results requested
           System.Xml.XmlNodeList resNodesImages = docResponse.SelectNodes("//image");
@@ -344,8 +344,8 @@ namespace SearchiStockPhoto
             nItemsRetrieved++;
           }
 
-          // Note the progress completed so far
-          Progress += 20d / nItemsToRetrieve * 100;
+          // Note the progress completed so far, from 20 to 100
+          Progress = 20 + 80d * Math.Min(nItemsRetrieved, nItemsToRetrieve) / Math.Max(nItemsToRetrieve, 1);
 
           // If the operation was cancelled mid-process, we want to remove the searching icon and indicate cancellation for the results being returned (if any)
           if (CancellationPending == true)

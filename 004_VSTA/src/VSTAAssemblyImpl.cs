@@ -96,10 +96,8 @@ internal partial class VSTAAssemblyImpl
         if (macroType == null)
           return "Module not found";
 
-        // A type that is neither module nor tool returns the same empty string as a successful
-        // run.
         if (!(IsVSTAModule(macroType, Namespace) || IsVSTATool(macroType, Namespace)))
-          return "";
+          return "Not a module or tool";
 
         var macroInstance = ConstructModule(macroType, app, Namespace);
         if (macroInstance == null)

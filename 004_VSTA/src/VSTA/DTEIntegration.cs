@@ -294,18 +294,29 @@ namespace VSTA
                     {
                         string file = files[i];
 
-                        AddIn addin = LoadAddIn(file, null);
-                        if (addin != null)
+                        // A library that fails to load is reported and skipped, and the rest
+                        // still load.
+                        try
                         {
-                            m_Addins.Add(addin);
+                            AddIn addin = LoadAddIn(file, null);
+                            if (addin != null)
+                            {
+                                m_Addins.Add(addin);
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            Trace.WriteLine("LoadAddinsFromFolder - " + file + " - " + e.Message);
                         }
 
                     }
-
-                    UnloadReflectionDomain();
                 }
                 catch (Exception )
                 {
+                }
+                finally
+                {
+                    UnloadReflectionDomain();
                 }
 
             }
@@ -331,19 +342,25 @@ namespace VSTA
             bool bIsReflectionDomain = CreateReflectionDomain();
 
             string entryPoint;
-            if (m_ReflectionLoader != null)
+            try
             {
-                entryPoint = m_ReflectionLoader.GetEntryPoint(file);
+                if (m_ReflectionLoader != null)
+                {
+                    entryPoint = m_ReflectionLoader.GetEntryPoint(file);
+                }
+                else
+                {
+                    // Fallback name, e.g. "Script1.dll" gives "Script1.Main".
+                    entryPoint = Path.GetFileNameWithoutExtension(file) + ".Main";
+                }
             }
-            else
+            finally
             {
-                // Fallback name, e.g. "Script1.dll" gives "Script1.Main".
-                entryPoint = Path.GetFileNameWithoutExtension(file) + ".Main";
-            }
-
-            if (bIsReflectionDomain)
-            {
-                UnloadReflectionDomain();
+                // A domain made here is unloaded even when the loader throws.
+                if (bIsReflectionDomain)
+                {
+                    UnloadReflectionDomain();
+                }
             }
 
             return entryPoint;
