@@ -24,9 +24,9 @@ namespace Providers
 			}
 			set
 			{
-				T t = this._list[nIndex];
+				T oldItem = this._list[nIndex];
 				this._list[nIndex] = value;
-				this.Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, value, t, nIndex));
+				this.Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, value, oldItem, nIndex));
 			}
 		}
 
@@ -86,9 +86,9 @@ namespace Providers
 
 		public void Add(T item)
 		{
-			int num = this._list.Count;
+			int nIndex = this._list.Count;
 			this._list.Add(item);
-			this.Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item, num));
+			this.Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item, nIndex));
 		}
 
 		public void AddRange(SearchList<T> collection)
@@ -98,22 +98,21 @@ namespace Providers
 
 		public void AddRange(List<T> collection)
 		{
-			int num = this._list.Count;
+			int nStartIndex = this._list.Count;
 			this._list.AddRange(collection);
 			// One Add event covers the whole range, starting at the old count. For example, adding
 			// 2 items to 3 reports a start index of 3.
-			this.Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, collection, num));
+			this.Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, collection, nStartIndex));
 		}
 
 		public void RemoveAt(int nIndex)
 		{
 			// An out-of-range index is ignored and raises no event.
-			bool flag = nIndex >= 0 && nIndex < this._list.Count;
-			if (flag)
+			if (nIndex >= 0 && nIndex < this._list.Count)
 			{
-				T t = this[nIndex];
+				T removedItem = this[nIndex];
 				this._list.RemoveAt(nIndex);
-				this.Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, t, nIndex));
+				this.Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, removedItem, nIndex));
 			}
 		}
 
@@ -127,11 +126,9 @@ namespace Providers
 		internal void Notify(NotifyCollectionChangedEventArgs change)
 		{
 			// No event is built or marshalled when there are no subscribers.
-			bool flag = this.CollectionChanged != null;
-			if (flag)
+			if (this.CollectionChanged != null)
 			{
-				bool flag2 = this._synchronizationContext != null;
-				if (flag2)
+				if (this._synchronizationContext != null)
 				{
 					// Send is synchronous: the mutating thread waits until every handler has run
 					// on the captured context. Only the event is marshalled. The list itself is
@@ -148,7 +145,7 @@ namespace Providers
 			}
 		}
 
-		System.Collections.Generic.IEnumerator<T> System.Collections.Generic.IEnumerable<T>.GetEnumerator()
+		IEnumerator<T> IEnumerable<T>.GetEnumerator()
 		{
 			return this._list.GetEnumerator();
 		}
@@ -185,44 +182,40 @@ namespace Providers
 			try
 			{
 				string name = "SOFTWARE\\Cyrofen\\Media";
-				string text = "Cyrofen Content";
+				string contentKeyName = "Cyrofen Content";
 				RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(name);
-				bool flag = registryKey != null;
-				if (flag)
+				if (registryKey != null)
 				{
 					string[] subKeyNames = registryKey.GetSubKeyNames();
-					foreach (string name2 in subKeyNames)
+					foreach (string subKeyName in subKeyNames)
 					{
-						RegistryKey registryKey2 = null;
+						RegistryKey subKey = null;
 						try
 						{
-							registryKey2 = registryKey.OpenSubKey(name2);
-							bool flag2 = registryKey2 != null;
-							if (flag2)
+							subKey = registryKey.OpenSubKey(subKeyName);
+							if (subKey != null)
 							{
-								string text2 = (string)registryKey2.GetValue("VolumeLabel");
+								string volumeLabel = (string)subKey.GetValue("VolumeLabel");
 								// A missing or non-string Path value throws here. The per-subkey
 								// catch then skips only that subkey. Trailing backslashes are
 								// trimmed, e.g. "D:\" becomes "D:".
-								string text3 = ((string)registryKey2.GetValue("Path")).TrimEnd(new char[]
+								string path = ((string)subKey.GetValue("Path")).TrimEnd(new char[]
 								{
 									'\\'
 								});
 								// The first subkey with a given volume label wins. Later
 								// duplicates are not mapped by label.
-								bool flag3 = text2 != null && text3 != null && !MediaKeys.KeyMap.ContainsKey(text2);
-								if (flag3)
+								if (volumeLabel != null && path != null && !MediaKeys.KeyMap.ContainsKey(volumeLabel))
 								{
-									MediaKeys.KeyMap.Add(text2, text3);
+									MediaKeys.KeyMap.Add(volumeLabel, path);
 								}
 								else
 								{
 									// The fixed content subkey is mapped under its own name when
 									// its label is missing or already taken.
-									bool flag4 = name2 == text && !MediaKeys.KeyMap.ContainsKey(text);
-									if (flag4)
+									if (subKeyName == contentKeyName && !MediaKeys.KeyMap.ContainsKey(contentKeyName))
 									{
-										MediaKeys.KeyMap.Add(text, text3);
+										MediaKeys.KeyMap.Add(contentKeyName, path);
 									}
 								}
 							}
@@ -233,8 +226,8 @@ namespace Providers
 						finally
 						{
 							// The subkey is closed whether or not its values could be read.
-							if (registryKey2 != null)
-								registryKey2.Close();
+							if (subKey != null)
+								subKey.Close();
 						}
 					}
 					registryKey.Close();
@@ -288,15 +281,14 @@ namespace Providers
 			// fills ContentDiscProviders during the parallel step. Reading it afterwards would
 			// always see a non-empty list on first use, and the legacy providers would never be
 			// appended.
-			bool flag = this.ContentDiscProviders.Count > 0;
+			bool bHadContentDiscProviders = this.ContentDiscProviders.Count > 0;
 			Logger.Log("SearchProviders - Initialize- 1");
 			// The five initializers run at the same time, and each skips itself when its own
 			// provider or list is already set. An exception from any of them reaches the caller
 			// wrapped in an AggregateException, after all of them finish.
 			Parallel.Invoke(() => this.InitializeLocalSearchProvider(), () => this.InitializeWebSiteSearchProvider(), () => this.InitializeOnlineLibraryProviders(boxInfo.CanUseInternet), () => this.InitializeCyrofenContentSearchProvider(boxInfo.CanUseInternet && ContentOnline, boxInfo.AppLangDir), () => this.InitializeMediaCollection(boxInfo.Media, boxInfo.AppLangDir, !boxInfo.CanUseInternet || ContentOnline));
 			Logger.Log("SearchProviders - Initialize- 2");
-			bool flag2 = !flag;
-			if (flag2)
+			if (!bHadContentDiscProviders)
 			{
 				// This must follow Parallel.Invoke. InitializeOnlineLibraryProviders replaces
 				// LegacyContentDiscProviders with a new list, so reading it earlier would add the
@@ -354,9 +346,7 @@ namespace Providers
 			// Loading runs only while the list is empty. A run that keeps nothing, for example
 			// with no internet and no registerable plugins, leaves it empty, so the next call
 			// scans the folder again.
-			bool flag = this.OnlineLibraryProviders.Count > 0;
-			bool flag2 = !flag;
-			if (flag2)
+			if (this.OnlineLibraryProviders.Count == 0)
 			{
 				Logger.Log("SearchProviders - InitializeOnlineLibraryProviders - Start");
 				ConcurrentBag<IProvider> results = new ConcurrentBag<IProvider>();
@@ -364,8 +354,7 @@ namespace Providers
 				try
 				{
 					string path = Path.Combine(Path.GetDirectoryName(base.GetType().Assembly.Location), "Searches");
-					bool flag3 = Directory.Exists(path);
-					if (flag3)
+					if (Directory.Exists(path))
 					{
 						// Plugins load in parallel, so discovery order is random. The bags are
 						// sorted into lists afterwards.
@@ -378,23 +367,19 @@ namespace Providers
 								Assembly assembly = Assembly.LoadFrom(dll);
 								foreach (Type type in assembly.GetExportedTypes())
 								{
-									bool flag4 = type.GetCustomAttributes(typeof(SearchProviderAttribute), true).Length != 0;
-									if (flag4)
+									if (type.GetCustomAttributes(typeof(SearchProviderAttribute), true).Length != 0)
 									{
 										IProvider provider = this.CreateProvider(assembly, type.FullName);
-										bool isLibrary = provider.IsLibrary;
-										if (isLibrary)
+										if (provider.IsLibrary)
 										{
 											Logger.Log("SearchProviders - InitializeOnlineLibraryProviders - " + provider.Title);
-											bool isRegisterable = provider.IsRegisterable;
-											if (isRegisterable)
+											if (provider.IsRegisterable)
 											{
 												// Registerable library providers are kept only with
 												// internet access. Non-registerable ones become
 												// legacy content-disc providers regardless of
 												// connectivity.
-												bool flag5 = bCanUseInternet;
-												if (flag5)
+												if (bCanUseInternet)
 												{
 													results.Add(provider);
 												}
@@ -407,16 +392,14 @@ namespace Providers
 									}
 								}
 							}
-							catch (Exception ex2)
+							catch (Exception)
 							{
-								string text = ex2.Source;
 							}
 						});
 					}
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
-					string text2 = ex.Source;
 				}
 				this.OnlineLibraryProviders = new List<IProvider>(results.ToArray());
 				// The online library providers sort ascending by title.
@@ -431,14 +414,12 @@ namespace Providers
 
 		private void InitializeLocalSearchProvider()
 		{
-			bool flag = this.LocalSearchProvider == null;
-			if (flag)
+			if (this.LocalSearchProvider == null)
 			{
 				Logger.Log("SearchProviders - InitializeLocalSearchProvider - Start");
-				string text = Path.Combine(Path.GetDirectoryName(base.GetType().Assembly.Location), "Searches");
-				string path = Path.Combine(text, "SearchLocal.dll");
-				bool flag2 = !File.Exists(path);
-				if (!flag2)
+				string searchesFolder = Path.Combine(Path.GetDirectoryName(base.GetType().Assembly.Location), "Searches");
+				string path = Path.Combine(searchesFolder, "SearchLocal.dll");
+				if (File.Exists(path))
 				{
 					Assembly assembly = Assembly.LoadFrom(path);
 					this.LocalSearchProvider = this.CreateProvider(assembly, "SearchLocal.LocalProvider");
@@ -449,14 +430,12 @@ namespace Providers
 
 		private void InitializeWebSiteSearchProvider()
 		{
-			bool flag = this.WebSiteSearchProvider == null;
-			if (flag)
+			if (this.WebSiteSearchProvider == null)
 			{
 				Logger.Log("SearchProviders - InitializeWebSiteSearchProvider - Start");
-				string text = Path.Combine(Path.GetDirectoryName(base.GetType().Assembly.Location), "Searches");
-				string path = Path.Combine(text, "SearchWeb.dll");
-				bool flag2 = !File.Exists(path);
-				if (!flag2)
+				string searchesFolder = Path.Combine(Path.GetDirectoryName(base.GetType().Assembly.Location), "Searches");
+				string path = Path.Combine(searchesFolder, "SearchWeb.dll");
+				if (File.Exists(path))
 				{
 					Assembly assembly = Assembly.LoadFrom(path);
 					this.WebSiteSearchProvider = this.CreateProvider(assembly, "SearchWeb.WebSiteProvider");
@@ -468,19 +447,16 @@ namespace Providers
 		public void InitializeCyrofenContentSearchProvider(bool bCanUseInternet, string language)
 		{
 			Logger.Log("SearchProviders - InitializeCyrofenContentSearchProvider - Start");
-			bool flag = this.CyrofenContentSearchProvider == null;
-			if (flag)
+			if (this.CyrofenContentSearchProvider == null)
 			{
-				string text = Path.Combine(Path.GetDirectoryName(base.GetType().Assembly.Location), "Searches");
-				string path = Path.Combine(text, "SearchOnline.dll");
-				bool flag2 = !File.Exists(path);
-				if (!flag2)
+				string searchesFolder = Path.Combine(Path.GetDirectoryName(base.GetType().Assembly.Location), "Searches");
+				string path = Path.Combine(searchesFolder, "SearchOnline.dll");
+				if (File.Exists(path))
 				{
 					Assembly assembly = Assembly.LoadFrom(path);
 					// The first call fixes the choice between the online and network provider.
 					// Later calls return early, even if connectivity has changed since.
-					bool flag3 = bCanUseInternet;
-					if (flag3)
+					if (bCanUseInternet)
 					{
 						this.CyrofenContentSearchProvider = this.CreateProvider(assembly, "SearchOnline.OnlineProvider");
 					}
@@ -496,26 +472,21 @@ namespace Providers
 
 		private void InitializeMediaCollection(MediaCollection media, string language, bool CanUseOnlineOrNetworkContent)
 		{
-			bool flag = this.ContentDiscProviders.Count > 0;
-			bool flag2 = !flag;
-			if (flag2)
+			if (this.ContentDiscProviders.Count == 0)
 			{
 				Logger.Log("SearchProviders - InitializeMediaCollection - Start");
-				string text = Path.Combine(Path.GetDirectoryName(base.GetType().Assembly.Location), "Searches");
-				string path = Path.Combine(text, "SearchClipart.dll");
-				bool flag3 = !File.Exists(path);
-				if (!flag3)
+				string searchesFolder = Path.Combine(Path.GetDirectoryName(base.GetType().Assembly.Location), "Searches");
+				string path = Path.Combine(searchesFolder, "SearchClipart.dll");
+				if (File.Exists(path))
 				{
 					Assembly assembly = Assembly.LoadFrom(path);
-					bool flag4 = true;
+					bool bFirstDisc = true;
 					foreach (Disc disc in media)
 					{
                 // A disc without a database always gets a provider. Otherwise its database file
                 // must exist, looked up relative to the Searches folder. A rooted Database path is
                 // used as is by Path.Combine.
-                bool flag9 = disc.Database == null || File.Exists(Path.Combine(text, disc.Database));
-                bool flag5 = flag9;
-                if (flag5)
+                if (disc.Database == null || File.Exists(Path.Combine(searchesFolder, disc.Database)))
                 {
                     Logger.Log("SearchProviders - InitializeMediaCollection - 2 " + disc.Label);
                     IProvider provider = this.CreateProvider(assembly, "SearchClipart.ClipartProvider");
@@ -525,10 +496,10 @@ namespace Providers
                     // Only the first accepted disc can be always visible, and only when online and
                     // network content can't be used. The flag clears after the first disc whether
                     // or not it was set.
-                    provider.IsAlwaysVisible = (flag4 && !CanUseOnlineOrNetworkContent);
-                    flag4 = false;
-                    ICyrofenContentDiscProvider provider2 = (ICyrofenContentDiscProvider)provider;
-                    provider2.ContentDiscInfo = disc;
+                    provider.IsAlwaysVisible = (bFirstDisc && !CanUseOnlineOrNetworkContent);
+                    bFirstDisc = false;
+                    ICyrofenContentDiscProvider discProvider = (ICyrofenContentDiscProvider)provider;
+                    discProvider.ContentDiscInfo = disc;
                 }
 					}
 					Logger.Log("SearchProviders - InitializeMediaCollection - End");
@@ -540,8 +511,7 @@ namespace Providers
 		{
 			// Assembly.CreateInstance returns null when the assembly has no type of that name.
 			IProvider provider = (IProvider)assembly.CreateInstance(providerName);
-			bool flag = provider is INotifyPropertyChanged;
-			if (flag)
+			if (provider is INotifyPropertyChanged)
 			{
 				INotifyPropertyChanged notifyPropertyChanged = (INotifyPropertyChanged)provider;
 				// Only property changes of the local provider are forwarded, via
@@ -554,8 +524,7 @@ namespace Providers
 		private void ProviderPropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
 			IProvider provider = (IProvider)sender;
-			bool flag = this.LocalSearchProvider != null && provider.Guid == this.LocalSearchProvider.Guid;
-			if (flag)
+			if (this.LocalSearchProvider != null && provider.Guid == this.LocalSearchProvider.Guid)
 			{
 				base.NotifyPropertyChanged("LocalSearchProvider");
 			}
@@ -568,16 +537,14 @@ namespace Providers
 		/// </summary>
 		public IProvider FindProviderById(Guid providerID)
 		{
-			bool flag = providerID == SearchProviders.kFileSystemProviderGuid;
 			IProvider result;
-			if (flag)
+			if (providerID == SearchProviders.kFileSystemProviderGuid)
 			{
 				result = this.LocalSearchProvider;
 			}
 			else
 			{
-				bool flag2 = this.CyrofenContentSearchProvider != null && providerID == this.CyrofenContentSearchProvider.Guid;
-				if (flag2)
+				if (this.CyrofenContentSearchProvider != null && providerID == this.CyrofenContentSearchProvider.Guid)
 				{
 					result = this.CyrofenContentSearchProvider;
 				}
@@ -585,8 +552,7 @@ namespace Providers
 				{
 					foreach (IProvider provider in this.OnlineLibraryProviders)
 					{
-                bool flag4 = providerID == provider.Guid;
-                if (flag4)
+                if (providerID == provider.Guid)
                 {
                     return provider;
                 }
@@ -644,9 +610,8 @@ namespace Providers
 			{
 				// A localized title is shown until Title is set. The setter drops it so the new
 				// title appears.
-				bool flag = this.m_LocalizedTitle != null;
 				string result;
-				if (flag)
+				if (this.m_LocalizedTitle != null)
 				{
 					result = this.m_LocalizedTitle;
 				}
@@ -681,9 +646,8 @@ namespace Providers
 			get
 			{
 				string targetPath = base.TargetPath;
-				bool fileExists = File.Exists(targetPath);
 				bool result;
-				if (fileExists)
+				if (File.Exists(targetPath))
 				{
 					AssetType assetType = base.Model.AssetType;
 					// A composite is offered only for an existing target file whose asset type is
@@ -704,9 +668,8 @@ namespace Providers
 			{
 				// A bare server name such as "\\srv" counts as available without touching the
 				// network. "\\srv\share" goes on to the checks below.
-				bool flag = base.Model.URI.StartsWith("\\\\") && base.Model.URI.IndexOf("\\", 2) == -1;
 				bool result;
-				if (flag)
+				if (base.Model.URI.StartsWith("\\\\") && base.Model.URI.IndexOf("\\", 2) == -1)
 				{
 					result = true;
 				}
@@ -715,8 +678,7 @@ namespace Providers
 					// A drive root such as "C:\" counts as available without checking that it
 					// exists.
 					string directoryRoot = Directory.GetDirectoryRoot(base.Model.URI);
-					bool flag2 = directoryRoot == base.Model.URI;
-					if (flag2)
+					if (directoryRoot == base.Model.URI)
 					{
 						result = true;
 					}
@@ -759,8 +721,7 @@ namespace Providers
 		/// <param name="path">The path.</param>
 		public FileSystemItemViewModel(string path, string shortCutTargetPath = null, string localizedTitle = null) : base(SearchProviders.Instance.LocalSearchProvider, FileSystemItemViewModel.CreateModel(path))
 		{
-			bool flag = shortCutTargetPath == null;
-			if (flag)
+			if (shortCutTargetPath == null)
 			{
 				shortCutTargetPath = FileUtils.GetShortCutTargetPath(path);
 			}
@@ -795,9 +756,8 @@ namespace Providers
 		{
 			// Only an existing directory becomes a folder model. Any other path, including a
 			// missing one, becomes an item.
-			bool flag = Directory.Exists(path);
 			ISearchResultItem result;
-			if (flag)
+			if (Directory.Exists(path))
 			{
 				result = new FileSystemFolder(path);
 			}
@@ -816,8 +776,7 @@ namespace Providers
 		public int Compare(ISearchResultViewModel item1, ISearchResultViewModel item2)
 		{
 			// The comparison ignores case and is culture-sensitive.
-			int result = string.Compare(item1.Title, item2.Title, true);
-			return result;
+			return string.Compare(item1.Title, item2.Title, true);
 		}
 	}
 
@@ -858,8 +817,7 @@ namespace Providers
 			// raises nothing for other items.
 			this.m_bIsFontFile = (!(model is ISearchFolder) && FontUtils.IsFontFile(model.FileName));
 			PropertyChangeNotifier itemNotifier = this.m_Model as PropertyChangeNotifier;
-			bool flag = itemNotifier != null;
-			if (flag)
+			if (itemNotifier != null)
 			{
 				itemNotifier.PropertyChanged += this.ModelPropertyChanged;
 			}
@@ -873,8 +831,7 @@ namespace Providers
 		{
 			base.OnDispose();
 			PropertyChangeNotifier itemNotifier = this.Model as PropertyChangeNotifier;
-			bool flag = itemNotifier != null;
-			if (flag)
+			if (itemNotifier != null)
 			{
 				itemNotifier.PropertyChanged -= this.ModelPropertyChanged;
 				itemNotifier.Dispose();
@@ -909,9 +866,8 @@ namespace Providers
 		{
 			get
 			{
-				bool isInstalledIconVisible = this.IsInstalledIconVisible;
 				string description;
-				if (isInstalledIconVisible)
+				if (this.IsInstalledIconVisible)
 				{
 					description = null;
 				}
@@ -966,20 +922,19 @@ namespace Providers
 		{
 			get
 			{
-				bool flag = this.Model == null;
 				object result;
-				if (flag)
+				if (this.Model == null)
 				{
 					result = null;
 				}
 				else
 				{
-					object obj = this.Model.Thumbnail;
+					object thumbnail = this.Model.Thumbnail;
 					// The border depends on thumbnail state, such as a placeholder thumbnail, that
 					// is known only once the thumbnail has been fetched. So every read raises
 					// IsBorderVisible again.
 					base.NotifyPropertyChanged("IsBorderVisible");
-					result = obj;
+					result = thumbnail;
 				}
 				return result;
 			}
@@ -1054,8 +1009,7 @@ namespace Providers
 				this.m_Visibility = value;
 				// Hidden and Collapsed both compare greater than Visible. Either one frees the
 				// model's image memory, and no property change is raised.
-				bool flag = this.m_Visibility > Visibility.Visible;
-				if (flag)
+				if (this.m_Visibility > Visibility.Visible)
 				{
 					this.Model.ClearImageMemory();
 				}
@@ -1094,8 +1048,7 @@ namespace Providers
 				if (this.m_ItemForSCI == null)
 				{
 					// Without an explicit item, the view model stands for itself.
-					ISearchResultViewModel searchResultViewModel = this;
-					result = searchResultViewModel;
+					result = this;
 				}
 				else
 				{
@@ -1111,8 +1064,7 @@ namespace Providers
 
 		public void NotifyFontChange()
 		{
-			bool flag = this.m_bIsFontFile;
-			if (flag)
+			if (this.m_bIsFontFile)
 			{
 				base.NotifyPropertyChanged("Description");
 				base.NotifyPropertyChanged("IsInstalledIconVisible");
@@ -1123,9 +1075,8 @@ namespace Providers
 		{
 			get
 			{
-				bool flag = this.Model as ISearchFolder != null;
 				bool result;
-				if (flag)
+				if (this.Model is ISearchFolder)
 				{
 					result = false;
 				}
@@ -1151,19 +1102,16 @@ namespace Providers
 
 		private void ModelPropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
-			bool flag = e.PropertyName == "Title";
-			if (flag)
+			if (e.PropertyName == "Title")
 			{
 				base.NotifyPropertyChanged("Title");
 			}
-			bool flag2 = e.PropertyName == "Thumbnail";
-			if (flag2)
+			if (e.PropertyName == "Thumbnail")
 			{
 				base.NotifyPropertyChanged("Thumbnail");
 			}
 			// A change of the large image URL changes the composite shown.
-			bool flag3 = e.PropertyName == "LargeImageUrl";
-			if (flag3)
+			if (e.PropertyName == "LargeImageUrl")
 			{
 				base.NotifyPropertyChanged("Composite");
 			}
@@ -1204,9 +1152,8 @@ namespace Providers
 
 		public virtual bool ProgressCallback(long position, long total)
 		{
-			bool flag = total > 0L;
 			bool result;
-			if (flag)
+			if (total > 0L)
 			{
 				// The percentage is rounded up in decimal to avoid float error, e.g. 1 of 3 gives
 				// 33.33, which becomes 34. A total of zero or less returns false and leaves
@@ -1246,16 +1193,14 @@ namespace Providers
 			{
 				// Folders and fonts get no border. Other items get one only when they have a large
 				// image URL.
-				bool flag = base.Model as WebItemFolder != null;
 				bool result;
-				if (flag)
+				if (base.Model is WebItemFolder)
 				{
 					result = false;
 				}
 				else
 				{
-					bool flag2 = base.Model.AssetType == AssetType.Font;
-					if (flag2)
+					if (base.Model.AssetType == AssetType.Font)
 					{
 						result = false;
 					}
@@ -1282,7 +1227,7 @@ namespace Providers
 			{
 				// Non-folder items from the content provider can't be navigated to. Folders, and
 				// items from any other provider, follow the provider's availability.
-				bool fakeFolder = base.Model as WebItemFolder == null && base.Provider == SearchProviders.Instance.CyrofenContentSearchProvider;
+				bool fakeFolder = !(base.Model is WebItemFolder) && base.Provider == SearchProviders.Instance.CyrofenContentSearchProvider;
 				return base.Provider.IsAvailable && !fakeFolder;
 			}
 		}
@@ -1292,7 +1237,7 @@ namespace Providers
 			get
 			{
 				bool result;
-				if (base.Model as WebItemFolder != null)
+				if (base.Model is WebItemFolder)
 				{
 					result = base.Provider.AllowFoldersDrag;
 				}
@@ -1319,7 +1264,7 @@ namespace Providers
 		{
 			get
 			{
-				return base.Model as WebItemFolder == null && base.Provider.SupportsActionPopup;
+				return !(base.Model is WebItemFolder) && base.Provider.SupportsActionPopup;
 			}
 		}
 
