@@ -486,10 +486,10 @@ namespace Providers
             }
             // A local file replacing an online item keeps a link to it before the online entry is
             // removed.
-            var webSystemItem = result as FileSystemItemViewModel; 
-            if (webSystemItem != null)
+            var fileSystemItem = result as FileSystemItemViewModel; 
+            if (fileSystemItem != null)
             { 
-              webSystemItem.ItemForSCI = Results[index] as WebItemViewModel;
+              fileSystemItem.ItemForSCI = Results[index] as WebItemViewModel;
             }
 
             Results.RemoveAt(index);

@@ -187,7 +187,7 @@ namespace SearchFotolia
                         break;
 
                     // skip uninteresitng results
-                    if (kv.Key.ToString() == "navigation_links" || kv.Key.ToString() == "nb_results")
+                    if (kv.Key == "navigation_links" || kv.Key == "nb_results")
                         continue;
 
                     Dictionary<string, object> result = (Dictionary<string, object>)kv.Value;

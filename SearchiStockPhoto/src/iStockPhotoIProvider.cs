@@ -224,8 +224,8 @@ namespace SearchiStockPhoto
     public override void OnSearch(Object sender, DoWorkEventArgs e)
     {
       // If neither Asset Type is present, abandon the search
-      bool bVectors = AssetFilterList.Contains(AssetType.Vector) ? true : false;
-      bool bPhotos = AssetFilterList.Contains(AssetType.Image) ? true : false;
+      bool bVectors = AssetFilterList.Contains(AssetType.Vector);
+      bool bPhotos = AssetFilterList.Contains(AssetType.Image);
       if (bPhotos == false && bVectors == false)
       {
         return; // Don't bother running the query
@@ -310,7 +310,7 @@ namespace SearchiStockPhoto
           TotalNumberResultsAvail = nTotalItemsAvail;
           // Caps this search at whichever is smaller, the results not yet held when it started or
           // MaxNumResultsToGet; e.g. 60 available, 25 held before it and a cap of 100 gives 35.
-          nItemsToRetrieve = Math.Min((TotalNumberResultsAvail - Results.Count + nItemsRetrieved), (int)MaxNumResultsToGet);
+          nItemsToRetrieve = Math.Min((TotalNumberResultsAvail - Results.Count + nItemsRetrieved), MaxNumResultsToGet);
 
           // Else, we have an item, or the page worth's thereof... iterate through the results requested
           System.Xml.XmlNodeList resNodesImages = docResponse.SelectNodes("//image");

@@ -113,7 +113,7 @@ internal partial class VSTAAssemblyImpl
           return "No macro found with that name";
 
         Object[] parms = new Object[0];
-        Object ret = mi.Invoke(macroInstance, parms);
+        mi.Invoke(macroInstance, parms);
         return "";
       }
       else
@@ -138,7 +138,7 @@ internal partial class VSTAAssemblyImpl
       }
       catch (Exception)
       {
-        return "Error when formatting exception message";;
+        return "Error when formatting exception message";
       }
     }
   }

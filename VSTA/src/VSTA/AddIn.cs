@@ -39,12 +39,12 @@ namespace VSTA
                     // With a process, the add-in is activated inside that external AddInProcess.
                     // Without one, it is activated in a new application domain of the current
                     // process.
-                    m_EntryPoint = (IEntryPoint)m_Token.Activate<IEntryPoint>(process,
+                    m_EntryPoint = m_Token.Activate<IEntryPoint>(process,
                                                        AddInSecurityLevel.FullTrust);
                 }
                 else
                 {
-                    m_EntryPoint = (IEntryPoint)m_Token.Activate<IEntryPoint>(
+                    m_EntryPoint = m_Token.Activate<IEntryPoint>(
                                                        AddInSecurityLevel.FullTrust);
                 }
                 // These three calls run in this order. If any of them throws, Load returns false,

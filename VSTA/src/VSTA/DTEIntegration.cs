@@ -221,8 +221,7 @@ namespace VSTA
 
             if (m_CurProject != null)
             {
-                AddInProcess debugProcess = new AddInProcess();
-                m_DebugProcess = debugProcess;
+                m_DebugProcess = new AddInProcess();
                 m_DebugProcess.Start();
                 processID = m_DebugProcess.ProcessId;
             }
@@ -411,7 +410,7 @@ namespace VSTA
             {
                 while (true)
                 {
-                    obj = enumerator.Current as AddIn;
+                    obj = enumerator.Current;
                     if (!obj.MatchEntryPoint(className))
                     {
                         if (!enumerator.MoveNext())
