@@ -64,7 +64,7 @@ namespace Providers
 						// The search runs synchronously; it is expected to deliver its results
 						// through SetSubfolders, which marks the folder loaded. A failed search
 						// leaves it unloaded, so the next access searches again.
-						ISearch pSearch = ProviderInstance.NewSearch((ISearchFolder)this);
+						ISearch pSearch = ProviderInstance.NewSearch(this);
 						pSearch.Recursive = false;
 						pSearch.IncludeFolders = true;
 						pSearch.MaxNumResultsToGet = 5000;
